@@ -4,6 +4,9 @@ using System.Text;
 namespace PriroVel.Report.Core;
 
 public static class ReportProtector {
+    // The scheme named in a protected report's caption: PBKDF2-SHA256 key, AES-256-GCM, tag after
+    // the ciphertext.
+    public const string Algorithm = "PBKDF2-SHA256/AES-256-GCM";
     public const int Iterations = 600_000;
     private const int SaltSize = 16;
     private const int NonceSize = 12;

@@ -51,7 +51,7 @@ public static class UpdateService
             // client's 10 minute timeout is sized for the download instead.
             jcts.CancelAfter(TimeSpan.FromSeconds(15)); // the check itself, not the download
             string json = await Http.GetStringAsync(ManifestUrl() + "?platform=win-x64&appVersion=" + AppInfo.Version, jcts.Token);
-            var manifest = UpdateManifest.ParseVerified(json, IdentityRegistry.ManifestPublicKey);
+            var manifest = UpdateManifest.ParseVerified(json, UpdateManifest.PublicKeyPem);
             if (manifest is null)
             {
                 LastCheckNote = Brand.UpdateVerifyFailed + UpdateManifest.LastError;
