@@ -14,6 +14,7 @@ public sealed record BrandImage(byte[] Data, string MimeType)
     {
         var bytes = File.ReadAllBytes(path);
         // Unlike FromBytes, an unrecognised type throws; a zero-length file still returns null.
+        if (bytes.Length == 0) return null;
         return FromBytes(bytes) ?? throw new InvalidDataException(
             $"{Path.GetFileName(path)} isn't a recognised PNG, JPEG, GIF, WebP or SVG image.");
     }
