@@ -92,7 +92,9 @@ public class ReportWriterTests
         var result = ReportWriter.Write(SampleData.Build(), options("locked.html", "correct horse"), generated);
 
         Assert.True(result.Protected);
-        var (caption, data) = Parts(File.ReadAllText(Path.Combine(folder, "locked.html")));
+        var html = File.ReadAllText(Path.Combine(folder, "locked.html"));
+        Assert.Contains($"cap.pw.a !== '{ReportProtector.Algorithm}'", html);
+        var (caption, data) = Parts(html);
         var pw = caption["pw"]!;
         Assert.Equal(ReportProtector.Algorithm, (string?)pw["a"]);
         var sealedData = new ReportProtector.Sealed(data, Convert.FromBase64String((string)pw["s"]!),
