@@ -140,7 +140,7 @@ public class PasswordGeneratorTests
 public class ShareMessageTests
 {
     [Fact]
-    public void ForReport_WordsOneOrManyFilesAndAddsPasswordAndCompanyOnlyWhenGiven()
+    public void ForReport_WordsOneOrManyFilesAndAddsPasswordNoticeAndCompanyOnlyWhenGiven()
     {
         var plain = ShareMessage.ForReport(" Plans ", 1, "2 KB", "", " ");
         Assert.Contains("“Plans” is attached.", plain);
@@ -152,7 +152,8 @@ public class ShareMessageTests
         Assert.Contains("This report summarises a folder.", full);
         Assert.Contains("1,200 files in 3 MB", full);
         Assert.Contains("\n\nThe report is encrypted.", full);
-        Assert.EndsWith(": ABCD-EFGH\n\nPrepared by\nAcme", full);
+        Assert.DoesNotContain("ABCD-EFGH", full);
+        Assert.EndsWith("is sent separately.\n\nPrepared by\nAcme", full);
     }
 
     [Fact]

@@ -65,7 +65,7 @@ public class ReportWriterTests
         Assert.Equal("a@acme.test", (string?)caption["co"]!["m"]);
 
         var payload = Gunzip(data);
-        Assert.StartsWith("{\"f\":2,", JsonSerializer.Serialize(payload));
+        Assert.Equal(ReportPayload.FormatVersion, payload.GetProperty("v").GetInt32());
         var folders = payload.GetProperty("d");
         Assert.Equal(new[] { new DirectoryInfo(source).Name, "Sub" }, Strings(folders.GetProperty("n")));
         Assert.Equal(new[] { -1, 0 }, folders.GetProperty("p").EnumerateArray().Select(e => e.GetInt32()));

@@ -38,7 +38,7 @@ public static class ReportPayload {
         json.WriteStartObject();
         // Bump this whenever keys or array layout change, so the viewer can reject formats it
         // cannot read.
-        json.WriteNumber("f", FormatVersion);
+        json.WriteNumber("v", FormatVersion);
 
         json.WriteStartObject("n");
         json.WriteString("t", details.Title.Trim());

@@ -25,8 +25,8 @@ public static class ShareMessage
         if (!string.IsNullOrEmpty(password))
         {
             lines.Add("");
-            // The password itself goes into the message text whenever one is given.
-            lines.Add("The report is encrypted. Its download button asks for a password, which is required to open it: " + password);
+            // Only the fact that a password is needed goes into the message; the password itself is sent separately.
+            lines.Add("The report is encrypted. Its download button asks for a password, which is required to open it and is sent separately.");
         }
         if (!string.IsNullOrWhiteSpace(company))
         {
