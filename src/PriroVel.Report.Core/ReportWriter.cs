@@ -13,7 +13,7 @@ namespace PriroVel.Report.Core;
 public static class ReportWriter
 {
     /// <summary>Marker replaced inside the template with the compressed, base64-encoded data.</summary>
-    private const string PayloadMarker =  "__DCL_DATA__";
+    private const string PayloadMarker = "__DCL_DATA__";
 
     /// <summary>A neutral shield, used when a report has no icon of its own.</summary>
     private const string FallbackShieldUri =
@@ -56,7 +56,7 @@ public static class ReportWriter
         {
             // Once a password is set, the encrypted bytes replace the compressed payload, and the
             // caption carries the algorithm, iteration count, salt and nonce needed to reverse it.
-            var sealedData = ReportProtector.Encrypt(payload, options.Password!, 600000);
+            var sealedData = ReportProtector.Encrypt(payload, options.Password!, ReportProtector.Iterations);
             payload = sealedData.Data;
             password = new JsonObject
             {
@@ -72,7 +72,7 @@ public static class ReportWriter
 
         // Fields that repeat the preset company's details under a different company name are
         // blanked; isPreset decides which logo branch applies.
-        var company = ReportWriter.normalize(options.Company, out var presetCompany);
+        var company = normalize(options.Company, out var presetCompany);
         var darkFromLogo = false;
         var iconFromLogo = false;
         var defaultLook = false;
@@ -97,10 +97,10 @@ public static class ReportWriter
         }
         else if (brand.Logo is null)
         {
-            logoLight = ReportWriter.dataUri("Prirovel-#232332.svg", "image/svg+xml");
-            logoDark = brand.LogoDark?.ToDataUri() ?? ReportWriter.dataUri("Prirovel-#ffffff.svg", "image/svg+xml");
-            builtIcon = brand.Icon?.ToDataUri() ?? ReportWriter.dataUri("Prirovel-#ffc700.svg", "image/svg+xml");
-            favicon = brand.Icon?.ToDataUri() ?? ReportWriter.dataUri("Prirovel-#232332.png", "image/png");
+            logoLight = dataUri("Prirovel-#232332.svg", "image/svg+xml");
+            logoDark = brand.LogoDark?.ToDataUri() ?? dataUri("Prirovel-#ffffff.svg", "image/svg+xml");
+            builtIcon = brand.Icon?.ToDataUri() ?? dataUri("Prirovel-#ffc700.svg", "image/svg+xml");
+            favicon = brand.Icon?.ToDataUri() ?? dataUri("Prirovel-#232332.png", "image/png");
         }
         else
         {
@@ -124,7 +124,7 @@ public static class ReportWriter
 
         var caption = new JsonObject
         {
-            ["v"] = 2,
+            ["v"] = ReportPayload.FormatVersion,
             ["p"] = locked,
             ["g"] = generated.ToUnixTimeSeconds(),
             ["ti"] = title,
@@ -147,7 +147,7 @@ public static class ReportWriter
         };
         var captionJson = caption.ToJsonString();
 
-        var template = ReportWriter.embeddedText("Template.html");
+        var template = embeddedText("Template.html");
         // The marker is located on the raw template, so placeholders are filled only in the text
         // on either side and the payload itself is never scanned.
         var marker = template.IndexOf(PayloadMarker, StringComparison.Ordinal);
@@ -178,7 +178,7 @@ public static class ReportWriter
         using (var stream = new StreamWriter(temporary, false, new UTF8Encoding(false)))
         {
             stream.Write(before);
-            ReportWriter.inBase64(stream, payload);
+            inBase64(stream, payload);
             stream.Write(after);
         }
         // Overwriting is allowed, so an earlier report at the same path is replaced in one move.
@@ -204,9 +204,9 @@ public static class ReportWriter
         return new CompanyInfo
         {
             Name = given.Name.Trim(),
-            Phone = ReportWriter.clean(given.Phone, presets.Phone, isPreset),
-            Email = ReportWriter.clean(given.Email, presets.Email, isPreset),
-            Website = ReportWriter.clean(given.Website, presets.Website, isPreset),
+            Phone = clean(given.Phone, presets.Phone, isPreset),
+            Email = clean(given.Email, presets.Email, isPreset),
+            Website = clean(given.Website, presets.Website, isPreset),
         };
     }
 
@@ -225,10 +225,10 @@ public static class ReportWriter
 
     /// <summary>Reads an embedded text resource as UTF-8.</summary>
     private static string embeddedText(string name) =>
-        Encoding.UTF8.GetString(ReportWriter.embedded(name));
+        Encoding.UTF8.GetString(embedded(name));
 
     private static string dataUri(string name, string mime) =>
-        "data:" + mime + ";base64," + Convert.ToBase64String(ReportWriter.embedded(name));
+        "data:" + mime + ";base64," + Convert.ToBase64String(embedded(name));
 
     private static byte[] embedded(string name)
     {

@@ -40,10 +40,10 @@ public sealed record UpdateManifest(
         {
             // The hash is lower-cased both when signing and in the published JSON, so a verifier
             // building signedBytes from the JSON sees identical bytes.
-            using var key = System.Security.Cryptography.RSA.Create();
+            using var key = RSA.Create();
             key.ImportFromPem(privateKeyPem);
-            byte[] signature = key.SignData(signedBytes(), System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
-            return new System.Text.Json.Nodes.JsonObject
+            byte[] signature = key.SignData(signedBytes(), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            return new JsonObject
             {
                 ["version"] = Version,
                 ["url"] = Url,
@@ -51,7 +51,7 @@ public sealed record UpdateManifest(
                 ["size"] = Size,
                 ["notes"] = Notes,
                 ["released"] = Released,
-                ["signature"] = System.Convert.ToBase64String(signature),
+                ["signature"] = Convert.ToBase64String(signature),
             }.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
         }
 
@@ -65,7 +65,7 @@ public sealed record UpdateManifest(
             {
                 // A missing required field becomes a null cast or NullReferenceException and is
                 // caught below; missing notes or released default to empty.
-                var o = System.Text.Json.Nodes.JsonNode.Parse(json)!.AsObject();
+                var o = JsonNode.Parse(json)!.AsObject();
                 var manifest = new UpdateManifest(
                     (string)o["version"]!,
                     (string)o["url"]!,
@@ -73,9 +73,9 @@ public sealed record UpdateManifest(
                     (long)o["size"]!,
                     (string)o["notes"] ?? "",
                     (string)o["released"] ?? "");
-                byte[] signature = System.Convert.FromBase64String((string)o["signature"]!);
+                byte[] signature = Convert.FromBase64String((string)o["signature"]!);
 
-                using var key = System.Security.Cryptography.RSA.Create();
+                using var key = RSA.Create();
                 key.ImportFromPem(publicKeyPem);
                 // Keys under 3072 bits are refused before any signature check.
                 if (key.KeySize < 3072)
@@ -83,7 +83,7 @@ public sealed record UpdateManifest(
                     LastError = "The signing key is not an acceptable RSA key.";
                     return null;
                 }
-                if (!key.VerifyData(manifest.signedBytes(), signature, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1))
+                if (!key.VerifyData(manifest.signedBytes(), signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
                 {
                     LastError = "The update is not signed by its publisher.";
                     return null;
@@ -95,13 +95,13 @@ public sealed record UpdateManifest(
                 // without setting LastError.
                 if (manifest.Sha256.Length != 64 || !manifest.Sha256.All(char.IsAsciiHexDigit))
                     return null;
-                if (!System.Uri.TryCreate(manifest.Url, UriKind.Absolute, out _))
+                if (!Uri.TryCreate(manifest.Url, UriKind.Absolute, out _))
                     return null;
                 return manifest;
             }
             catch (Exception ex) when (ex is System.Text.Json.JsonException or FormatException
                 or InvalidOperationException or ArgumentException or NullReferenceException
-                or System.Security.Cryptography.CryptographicException or OverflowException
+                or CryptographicException or OverflowException
                 or PlatformNotSupportedException)
             {
                 // LastError is static and shared, so concurrent verifications can overwrite each
@@ -114,7 +114,7 @@ public sealed record UpdateManifest(
         /// <summary>Lowercase hexadecimal SHA-256 of a file's contents, the way the manifest publishes it.</summary>
         public static string FileSha256(string path)
         {
-            using var stream = System.IO.File.OpenRead(path);
-            return System.Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(stream));
+            using var stream = File.OpenRead(path);
+            return Convert.ToHexStringLower(SHA256.HashData(stream));
         }
     }
