@@ -38,7 +38,7 @@ public static class ImageTools
                                                (double)maxHeight / frame.PixelHeight));
             // Re-encoding to PNG happens when shrinking, when the file exceeds 2 MB, or for one
             // particular format even when it is small.
-            if (scale < 1 || bytes.Length > 2 * 1024 * 1024 || mime == StringTable.GetText20())
+            if (scale < 1 || bytes.Length > BrandImage.MaxBytes || mime == StringTable.GetText20())
             {
                 BitmapSource img = scale < 1
                     ? new TransformedBitmap(frame, new System.Windows.Media.ScaleTransform(scale, scale))
@@ -57,7 +57,7 @@ public static class ImageTools
         }
         // The 2 MB limit applies after any re-encoding, so an image still too large as PNG is
         // rejected.
-        if (bytes.Length > 2 * 1024 * 1024) throw new InvalidDataException(
+        if (bytes.Length > BrandImage.MaxBytes) throw new InvalidDataException(
             StringTable.GetText28());
 
         Directory.CreateDirectory(AppSettings.BrandingFolder);

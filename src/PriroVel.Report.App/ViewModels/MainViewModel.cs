@@ -1068,8 +1068,7 @@ public sealed class MainViewModel : ObservableObject
     {
         get
         {
-            DateTime? hiddenUntil = settings.DonateCardHiddenUntil;
-            return hiddenUntil is not DateTime until || until < DateTime.UtcNow;
+            return settings.DonateCardHiddenUntil is not DateTime until || until < DateTime.UtcNow;
         }
     }
 
@@ -1131,8 +1130,8 @@ public sealed class MainViewModel : ObservableObject
             var sent = Analytics.Sent;
             if (sent.Count != 0)
                 return string.Join(Environment.NewLine + Environment.NewLine,
-                    sent.Select(s => s.Item1.ToString(StringTable.GetText236()) + StringTable.GetText237()
-                                     + s.Item2 + Environment.NewLine + s.Item3));
+                    sent.Select(s => s.TsUtc.ToString(StringTable.GetText236()) + StringTable.GetText237()
+                                     + s.Event + Environment.NewLine + s.Payload));
             return StringTable.GetText153();
         }
     }
